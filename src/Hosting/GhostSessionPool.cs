@@ -1,0 +1,84 @@
+using System.Collections.Concurrent;
+
+namespace VelbeTec.Sdk.Hosting;
+
+/// <summary>
+/// Parks superseded player sessions for a grace period. A reconnect inside the grace window
+/// reclaims the parked session; otherwise the expiry callback tears it down.
+/// </summary>
+internal sealed class GhostSessionPool
+{
+    private readonly ConcurrentDictionary<string, GhostEntry> _ghosts =
+        new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Park a superseded session until the grace period expires. A newer park for the same
+    /// player replaces the older entry and cancels its expiry.
+    /// </summary>
+    public void Park(
+        string playerId,
+        PlayerSession session,
+        DisconnectReason reason,
+        TimeSpan grace,
+        Action<PlayerSession, DisconnectReason> onExpired)
+    {
+        if (string.IsNullOrEmpty(playerId)) return;
+
+        var entry = new GhostEntry
+        {
+            Session = session,
+            Reason = reason,
+            ExpiresAt = DateTimeOffset.UtcNow + grace,
+        };
+        // The callback removes only if the dictionary still maps this player to this exact entry,
+        // so a timer from a replaced or reclaimed entry cannot tear down a newer session.
+        entry.ExpiryTimer = new Timer(_ =>
+        {
+            // Only fire if still ours — TryReconnect may have claimed it.
+            if (_ghosts.TryRemove(new KeyValuePair<string, GhostEntry>(playerId, entry)))
+            {
+                try { entry.ExpiryTimer?.Dispose(); } catch { }
+                onExpired(entry.Session, entry.Reason);
+            }
+        }, null, grace, Timeout.InfiniteTimeSpan);
+
+        GhostEntry? replaced = null;
+        // The timer is already running before the entry is published; a very short grace can fire
+        // first, find nothing to remove, and leave the entry parked with no expiry.
+        _ghosts.AddOrUpdate(playerId, entry, (_, existing) => {
+            replaced = existing;
+            return entry;
+        });
+        // The displaced entry's timer is disposed so it never fires; its session is not torn down
+        // here.
+        if (replaced is not null && !ReferenceEquals(replaced, entry))
+        {
+            try { replaced.ExpiryTimer?.Dispose(); } catch { }
+        }
+    }
+
+    /// <summary>
+    /// Reclaim a parked session for the incoming connection (cancel its expiry).
+    /// Returns false if no unexpired ghost existed.
+    /// </summary>
+    public bool TryReconnect(string playerId)
+    {
+        // Removing first means a racing expiry callback finds no matching entry and does nothing.
+        if (!_ghosts.TryRemove(playerId, out var entry))
+            return false;
+        try { entry.ExpiryTimer?.Dispose(); } catch { }
+        // A ghost past its deadline whose timer has not yet run is still removed, but reports
+        // false.
+        return entry.ExpiresAt > DateTimeOffset.UtcNow;
+    }
+
+    public int Count => _ghosts.Count;
+
+    private sealed class GhostEntry
+    {
+        public required PlayerSession Session { get; init; }
+        public required DisconnectReason Reason { get; init; }
+        public required DateTimeOffset ExpiresAt { get; init; }
+        public Timer? ExpiryTimer { get; set; }
+    }
+}
