@@ -20,6 +20,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
+using VelbeTec.Sdk.Client;
+using VelbeTec.Sdk.Hosting;
+using VelbeTec.Sdk.Rooms;
 using VelbeTec.Sdk.Rpc;
 
 namespace VelbeTec.Sdk;
@@ -29,6 +32,30 @@ namespace VelbeTec.Sdk;
 /// </summary>
 public abstract class PlatformGameServer
 {
+    /// <summary>
+    /// Hosts <typeparamref name="TServer"/> on ASP.NET Core until the host stops: the player WebSocket at
+    /// <c>/</c>, <c>POST /rpc</c> and the platform uplink. <paramref name="args"/> go to the web host
+    /// (e.g. <c>--urls http://127.0.0.1:5080</c>).
+    /// </summary>
+    public static Task RunAsync<TServer>(string[] args) where TServer : PlatformGameServer, new()
+        => Build<TServer>(args).RunAsync();
+
+    internal static WebApplication Build<TServer>(string[] args) where TServer : PlatformGameServer, new()
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Services.AddSingleton<IPlatformClient, PlatformHttpClient>();
+        var app = builder.Build();
+        app.UseWebSockets();
+        var loggerFactory = app.Services.GetRequiredService<ILoggerFactory>();
+        SdkLogging.Factory = loggerFactory;
+        RoomTickDiagnostics.Logger = loggerFactory.CreateLogger("VelbeTec.Sdk.Rooms");
+        var perfLogger = loggerFactory.CreateLogger("VelbeTec.Sdk.Perf");
+        PerfCpuProbe.Start(perfLogger, app.Lifetime.ApplicationStopping);
+        PerfThreadCpuProbe.Start(perfLogger, app.Lifetime.ApplicationStopping);
+        GameServerHost.Map<TServer>(app);
+        return app;
+    }
+
     /// <summary>
     /// Lifecycle hooks default to no-ops so a game overrides only what it uses.
     /// </summary>

@@ -9,4 +9,4 @@ public sealed record RpcResponseEnvelope(
     [property: System.Text.Json.Serialization.JsonPropertyName("message")]
     string? Message,
     [property: System.Text.Json.Serialization.JsonPropertyName("result")]
-    System.Text.Json.JsonElement? Result);
+    System.Text.Json.JsonElement? Result = null);

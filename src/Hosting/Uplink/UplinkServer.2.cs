@@ -160,14 +160,14 @@ internal sealed class UplinkServer : ISdkUplink
     public UplinkServer(
         ILoggerFactory loggerFactory,
         Func<UplinkRpcCall, CancellationToken, Task<UplinkRpcResult>> rpcDispatch,
-        PlatformServiceTokenClient? mintClient = null,
+        PlatformServiceTokenClient? minter = null,
         string? serviceId = null,
         Func<string, string, JsonElement?, CancellationToken, Task<bool>>? onTicketOffer = null,
         bool dialInMode = false)
     {
         _logger = loggerFactory.CreateLogger("VelbeTec.Sdk.Uplink");
         _rpcDispatch = rpcDispatch;
-        _mintClient = mintClient;
+        _mintClient = minter;
         _serviceId = serviceId;
         _onTicketOffer = onTicketOffer;
         _expectedKey = PlatformEdgeKey.Resolve();
@@ -1316,6 +1316,10 @@ internal sealed class UplinkServer : ISdkUplink
                     waiter.TrySetResult(ack);
                     return;
                 }
+                case "launch_ended":
+                    PerfCpuProbe.End(0, parseTs);
+                    Platform.RaiseLaunchEnded(UplinkAuthorityContext.Text(doc.RootElement, "reason") ?? "");
+                    return;
                 default:
                     _logger.LogDebug("Uplink received unknown frame type: {Type}", type);
                     PerfCpuProbe.End(0, parseTs);
