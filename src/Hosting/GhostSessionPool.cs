@@ -40,15 +40,16 @@ internal sealed class GhostSessionPool
                 try { entry.ExpiryTimer?.Dispose(); } catch { }
                 onExpired(entry.Session, entry.Reason);
             }
-        }, null, grace, Timeout.InfiniteTimeSpan);
+        }, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
 
         GhostEntry? replaced = null;
-        // The timer is already running before the entry is published; a very short grace can fire
-        // first, find nothing to remove, and leave the entry parked with no expiry.
+        // The timer is armed only once the entry is published, so even a very short grace finds it
+        // to remove.
         _ghosts.AddOrUpdate(playerId, entry, (_, existing) => {
             replaced = existing;
             return entry;
         });
+        try { entry.ExpiryTimer.Change(grace, Timeout.InfiniteTimeSpan); } catch (ObjectDisposedException) { }
         // The displaced entry's timer is disposed so it never fires; its session is not torn down
         // here.
         if (replaced is not null && !ReferenceEquals(replaced, entry))
