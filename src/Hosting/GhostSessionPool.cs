@@ -13,7 +13,7 @@ internal sealed class GhostSessionPool
 
     /// <summary>
     /// Park a superseded session until the grace period expires. A newer park for the same
-    /// player replaces the older entry and cancels its expiry.
+    /// player replaces the older entry and expires it at once.
     /// </summary>
     public void Park(
         string playerId,
@@ -29,6 +29,7 @@ internal sealed class GhostSessionPool
             Session = session,
             Reason = reason,
             ExpiresAt = DateTimeOffset.UtcNow + grace,
+            OnExpired = onExpired,
         };
         // The callback removes only if the dictionary still maps this player to this exact entry,
         // so a timer from a replaced or reclaimed entry cannot tear down a newer session.
@@ -50,11 +51,12 @@ internal sealed class GhostSessionPool
             return entry;
         });
         try { entry.ExpiryTimer.Change(grace, Timeout.InfiniteTimeSpan); } catch (ObjectDisposedException) { }
-        // The displaced entry's timer is disposed so it never fires; its session is not torn down
-        // here.
+        // The displaced entry's timer is disposed so it never fires; its session is torn down here
+        // instead.
         if (replaced is not null && !ReferenceEquals(replaced, entry))
         {
             try { replaced.ExpiryTimer?.Dispose(); } catch { }
+            replaced.OnExpired(replaced.Session, replaced.Reason);
         }
     }
 
@@ -68,9 +70,11 @@ internal sealed class GhostSessionPool
         if (!_ghosts.TryRemove(playerId, out var entry))
             return false;
         try { entry.ExpiryTimer?.Dispose(); } catch { }
-        // A ghost past its deadline whose timer has not yet run is still removed, but reports
-        // false.
-        return entry.ExpiresAt > DateTimeOffset.UtcNow;
+        // A ghost past its deadline whose timer has not yet run is still removed and torn down, and
+        // reports false.
+        if (entry.ExpiresAt > DateTimeOffset.UtcNow) return true;
+        entry.OnExpired(entry.Session, entry.Reason);
+        return false;
     }
 
     public int Count => _ghosts.Count;
@@ -80,6 +84,7 @@ internal sealed class GhostSessionPool
         public required PlayerSession Session { get; init; }
         public required DisconnectReason Reason { get; init; }
         public required DateTimeOffset ExpiresAt { get; init; }
+        public required Action<PlayerSession, DisconnectReason> OnExpired { get; init; }
         public Timer? ExpiryTimer { get; set; }
     }
 }

@@ -128,6 +128,17 @@ public class PlayerTests
     }
 
     [Fact]
+    public void SecondParkOfAPlayerTearsTheFirstDownAtOnce()
+    {
+        var pool = new VelbeTec.Sdk.Hosting.GhostSessionPool();
+        var expired = new List<DisconnectReason>();
+        pool.Park("twice", null!, DisconnectReason.Error, TimeSpan.FromMinutes(1), (_, r) => expired.Add(r));
+        pool.Park("twice", null!, DisconnectReason.ClientClosed, TimeSpan.FromMinutes(1), (_, r) => expired.Add(r));
+        Assert.Equal(new[] { DisconnectReason.Error }, expired);
+        Assert.True(pool.TryReconnect("twice"));
+    }
+
+    [Fact]
     public async Task ReservationPlacesPlayerInItsRoom()
     {
         await using var platform = await FakePlatform.StartAsync();
