@@ -106,6 +106,7 @@ internal sealed class UplinkServer : ISdkUplink
 
     private readonly bool _dialInMode;
     private int _dialInGeneration;
+    private int _inboundGeneration;
 
     private Action<UplinkDataUpdate>? _dataUpdateHandler;
 
@@ -961,6 +962,7 @@ internal sealed class UplinkServer : ISdkUplink
         SwapIn(LegacyKey, conn);
         _logger.LogInformation("Uplink open from monolith (legacy).");
         await SendHelloAsync(conn, new UplinkHello { Protocol = 2, Features = new[] { "rpc_batch" } });
+        RestoreSubscriptions(Interlocked.Increment(ref _inboundGeneration) > 1);
         await RunConnectionAsync(LegacyKey, conn, hostStopping);
     }
 
@@ -971,6 +973,7 @@ internal sealed class UplinkServer : ISdkUplink
         var socket = await ctx.WebSockets.AcceptWebSocketAsync();
         var conn = await OpenInboundAsync(socket, project, env, hostStopping);
         var key = conn.Project.Length > 0 ? conn.Project : LegacyKey;
+        RestoreSubscriptions(Interlocked.Increment(ref _inboundGeneration) > 1);
         await RunConnectionAsync(key, conn, hostStopping);
     }
 

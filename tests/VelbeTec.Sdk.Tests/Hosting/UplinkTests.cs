@@ -58,6 +58,25 @@ public class UplinkTests
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 
+    [Fact]
+    public async Task ListenerRedialGetsTheSubscriptionsAndRostersAgain()
+    {
+        RecordingServer.Reset();
+        Platform.RegisterRoomCreator((_, _, _, _) => Task.FromResult(RoomCreateOutcome.Created()));
+        await using var platform = await FakePlatform.StartAsync();
+        await using var host = await GameHost.StartAsync<RecordingServer>(platform);
+        using var room = new PlainRoom("acme:redial");
+        var first = await host.DialUplinkAsync();
+        await first.ReceiveTypeAsync("uplink_hello");
+        Platform.RuntimeData.Subscribe("acme", "profiles", "room");
+        await first.ReceiveTypeAsync("subscribe_data");
+
+        var second = await host.DialUplinkAsync();
+        await second.ReceiveTypeAsync("uplink_hello");
+        Assert.Equal("profiles", Text(await second.ReceiveTypeAsync("subscribe_data"), "entity"));
+        while (Text(await second.ReceiveTypeAsync("room_presence"), "room_name") != "acme:redial") { }
+    }
+
     // Job 8: platform-service mode.
 
     [Fact]
