@@ -114,6 +114,7 @@ public static class EdgegapConnectSource
                     // Array entries need an integer internal_port equal to the listen port; the
                     // first match wins.
                     if (entry.TryGetProperty("internal_port", out var internalElement)
+                        && internalElement.ValueKind == JsonValueKind.Number
                         && internalElement.TryGetInt32(out var internalPort)
                         && internalPort == listenPort
                         && entry.TryGetProperty("external_port", out var externalElement))

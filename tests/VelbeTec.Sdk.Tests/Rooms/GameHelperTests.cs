@@ -23,6 +23,7 @@ public class GameHelperTests
     [InlineData("""{"7190/tcp":{"external_port":31503}}""", 31503, "tcp")]
     [InlineData("""{"7190":{"external_port":"31504"},"7190/udp":1}""", 31504, "ws")]
     [InlineData("""[{"internal_port":80,"external_port":1},{"internal_port":7190,"external_port":31505,"protocol":"udp"}]""", 31505, "udp")]
+    [InlineData("""[{"internal_port":"7190","external_port":1},{"internal_port":7190,"external_port":31507}]""", 31507, "ws")]
     [InlineData("""{"80":31506}""", 7190, "ws")]
     [InlineData("not json", 7190, "ws")]
     public void PortsMappingShapes(string mapping, int port, string transport) =>
