@@ -911,17 +911,16 @@ public abstract class Room<TPlayer, TConfig> : IDisposable
         // is one step, and about 166,667 ticks carry forward.
         var totalTicks = (long)(dt * 1e7f) + _simDebtTicks;
         var steps = (int)(totalTicks / stepTicks);
-        // At least one step runs per wall tick even when less than a step of real time has passed.
-        // The debt then goes negative and is clamped to zero below, so short frames never build up
-        // a deficit.
-        if (steps < 1) steps = 1;
+        // A wall tick shorter than one step runs no step and carries its time as debt, so a host
+        // loop faster than the step still runs the sim at its own cadence.
+        if (steps < 0) steps = 0;
         // This is the burst cap. After a long stall only MaxCatchUpSteps steps run, and the time
         // beyond them stays as debt, so a backlog is replayed over later ticks rather than all at
         // once. Example: with 6 steps per tick, a 1 s stall (30 steps) is worked off over about
         // five ticks.
         if (steps > MaxCatchUpSteps) steps = MaxCatchUpSteps;
         _simDebtTicks = totalTicks - stepTicks * steps;
-        // This clamp is needed because the forced minimum of one step can overshoot totalTicks.
+        // This clamp keeps a negative dt from building up a deficit.
         if (_simDebtTicks < 0) _simDebtTicks = 0;
         for (var i = 0; i < steps; i++)
         {

@@ -20,8 +20,8 @@ public class RoomSimulationTests
         Assert.True(room.AddPlayer(new Pl("a")));
         room.PublishInput("a", new Move(1f));
         room.PublishInput("a", new Move(3f));
-        room.TickSteps(0f);
-        room.TickSteps(0f);
+        room.TickSteps(room.Step);
+        room.TickSteps(room.Step);
         Assert.Equal(6f, room.GetPlayer("a")!.X);
     }
 
@@ -69,21 +69,21 @@ public class RoomSimulationTests
     }
 
     [Theory]
-    [InlineData(0.01f, 1)]
+    [InlineData(0.01f, 0)]
     [InlineData(0.75f, 3)]
     [InlineData(5f, 4)]
-    public void TickRunsWholeStepsBetweenOneAndTheCap(float dt, int steps)
+    public void TickRunsWholeStepsUpToTheCap(float dt, int steps)
     {
         using var room = new TestRoom("sim-steps") { Step = 0.25f, CatchUp = 4 };
         Assert.Equal(steps, room.TickSteps(dt));
     }
 
     [Fact]
-    public void DebtBeyondTheCapIsWorkedOffLaterAndShortFramesLeaveNoDeficit()
+    public void DebtBeyondTheCapIsWorkedOffLaterAndShortFramesAddUpToAStep()
     {
         using var room = new TestRoom("sim-debt") { Step = 0.25f, CatchUp = 3 };
-        var steps = new[] { 2.75f, 0f, 0f, 0f, 0.01f, 0.5f }.Select(room.TickSteps);
-        Assert.Equal(new[] { 3, 3, 3, 2, 1, 2 }, steps);
+        var steps = new[] { 2.75f, 0f, 0f, 0f, 0.1f, 0.1f, 0.1f }.Select(room.TickSteps);
+        Assert.Equal(new[] { 3, 3, 3, 2, 0, 0, 1 }, steps);
     }
 
     [Fact]
@@ -96,7 +96,7 @@ public class RoomSimulationTests
         Assert.True(SpinWait.SpinUntil(() => room.IdleSimPaused, 3000));
         Assert.Equal(0, room.TickSteps(1f));
         room.TouchActivity();
-        Assert.Equal(1, room.TickSteps(0f));
+        Assert.Equal(1, room.TickSteps(room.Step));
     }
 
     [Fact]
@@ -111,7 +111,7 @@ public class RoomSimulationTests
             room.AddPlayerSystem(new Sys(phase, (_, p) => log.Add($"{p!.Id}:{phase}")));
         }
         room.AddSystem(new Sys(SimPhase.Input, (_, _) => log.Add("room:Input2")));
-        room.TickSteps(0f);
+        room.TickSteps(room.Step);
         var expected = new[] { "a:Input", "room:Input", "room:Input2", "a:AI", "room:AI", "a:Movement", "room:Movement",
             "a:Collision", "room:Collision", "a:Combat", "room:Combat", "a:Spawn", "room:Spawn", "a:Scoring", "room:Scoring",
             "a:Cleanup", "room:Cleanup" };
@@ -125,7 +125,7 @@ public class RoomSimulationTests
         using var room = new TestRoom("sim-events");
         room.AddSystem(new Sys(SimPhase.Scoring, (r, _) => seen.AddRange(r.Events.Drain<Hit>())));
         room.AddSystem(new Sys(SimPhase.Combat, (r, _) => r.Events.Emit(new Hit("b"))));
-        room.TickSteps(0f);
+        room.TickSteps(room.Step);
         Assert.Equal(new[] { new Hit("b") }, seen);
         Assert.False(room.Events.HasAny);
     }
