@@ -85,8 +85,8 @@ public sealed class RoomTickerLoop<TPlayer, TConfig> : IDisposable
         if (room.IsDisposed)
         {
             // A disposed room is dropped from the map while it is being enumerated, which
-            // ConcurrentDictionary permits.
-            _rooms.TryRemove(room.RoomName, out _);
+            // ConcurrentDictionary permits. Only this entry goes, not a newer room under the name.
+            _rooms.TryRemove(new KeyValuePair<string, Entry>(room.RoomName, entry));
             return;
         }
 

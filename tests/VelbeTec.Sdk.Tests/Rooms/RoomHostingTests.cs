@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using VelbeTec.Sdk.Rooms;
 
 namespace VelbeTec.Sdk.Tests.Rooms;
@@ -89,5 +91,22 @@ public class RoomHostingTests
         Assert.True(loop.Holds(busy));
         using var twin = new TestRoom("loop-busy");
         Assert.False(loop.Holds(twin));
+    }
+
+    [Fact]
+    public void LoopDroppingADisposedRoomKeepsTheNewRoomOfItsName()
+    {
+        using var loop = new RoomTickerLoop<Pl, Cfg>(tickHz: 1);
+        var old = new TestRoom("loop-reuse");
+        loop.Add(old);
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        var oldEntry = ((IDictionary)typeof(RoomTickerLoop<Pl, Cfg>).GetField("_rooms", Private)!.GetValue(loop)!)["loop-reuse"];
+        old.Dispose();
+        loop.Remove("loop-reuse");
+        using var fresh = new TestRoom("loop-reuse");
+        loop.Add(fresh);
+        // The loop's pass still holds the old entry when it reaches it.
+        typeof(RoomTickerLoop<Pl, Cfg>).GetMethod("TickRoom", Private)!.Invoke(loop, [oldEntry]);
+        Assert.True(loop.Holds(fresh));
     }
 }
