@@ -189,9 +189,14 @@ public static class Platform
         public static void Unsubscribe(string clientKey, string entity) =>
             _uplink?.TryUnsubscribe(clientKey, clientKey, entity);
 
-        /// <summary>The row, or null when it does not exist or no answer came.</summary>
-        public static Task<JsonElement?> ReadAsync(string clientKey, string entity, string id, CancellationToken ct = default) =>
-            _uplink?.TryQueryDataAsync(clientKey, entity, id, ct) ?? Task.FromResult<JsonElement?>(null);
+        /// <summary>The row, or null when it does not exist (or no uplink is set); throws when no answer came.</summary>
+        public static async Task<JsonElement?> ReadAsync(string clientKey, string entity, string id, CancellationToken ct = default)
+        {
+            if (_uplink is null) return null;
+            var outcome = await _uplink.QueryDataAsync(clientKey, entity, id, ct)
+                ?? throw new InvalidOperationException($"no answer to the read of {entity}/{id}");
+            return outcome.Found ? outcome.Data : null;
+        }
 
         private static Task<UplinkWriteOutcome> WriteAsync(string clientKey, string entity, string op, string id, JsonElement data, string? actingPlayer, CancellationToken ct) =>
             _uplink?.WriteDataAsync(clientKey, entity, op, id, data, actingPlayer, null, ct)

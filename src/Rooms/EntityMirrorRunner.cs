@@ -319,7 +319,7 @@ internal sealed class PersistedCounterRunner<TPlayer> where TPlayer : RoomPlayer
     /// <summary>
     /// Hydrate-on-join: read the counter row's current value once, hand it
     /// to the merge callback, then write the merged score back. A failed
-    /// read is logged and hydrates from zero.
+    /// read is logged and merges nothing, so the stored value is not overwritten.
     /// </summary>
     public async Task HydrateAsync(string clientKey, string id, Func<int, TPlayer?> mergeUnderLock, CancellationToken ct = default)
     {
@@ -334,12 +334,12 @@ internal sealed class PersistedCounterRunner<TPlayer> where TPlayer : RoomPlayer
         }
         catch (Exception ex)
         {
-            // Logging failures are swallowed so the merge still runs after a failed read.
+            // Logging failures are swallowed. The player stays unhydrated, so no bump writes its
+            // in-room score over the stored one.
             try { await Platform.Log($"counter hydrate read failed for {id}: {ex.Message}", LogLevel.Information, null, default).ConfigureAwait(false); }
             catch { }
+            return;
         }
-        // The merge runs even after a failed read, with persisted at 0, so the join still
-        // completes.
         candidate = mergeUnderLock(persisted);
         if (candidate is null) return;
         WriteAbsolute(clientKey, candidate, candidate.Score);

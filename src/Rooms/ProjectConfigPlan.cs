@@ -20,12 +20,15 @@ internal sealed class ProjectConfigRunner<TConfig>(ProjectConfigPlan<TConfig> pl
 
     public TConfig Map(JsonElement row) => plan.Map(row);
 
-    /// <summary>Reads the row; when it exists, hands the mapped config to <paramref name="setConfig"/>. Then subscribes to its changes.</summary>
+    /// <summary>Reads the row; when it exists, hands the mapped config to <paramref name="setConfig"/>. Then subscribes to its changes, even after a failed read.</summary>
     public async Task PrepareFirstJoinAsync(string clientKey, Action<TConfig> setConfig, CancellationToken ct)
     {
-        var row = await Platform.RuntimeData.ReadAsync(clientKey, plan.Entity, plan.Id, ct);
-        if (row is { } found) setConfig(plan.Map(found));
-        Platform.RuntimeData.Subscribe(clientKey, plan.Entity, plan.Id);
+        try
+        {
+            var row = await Platform.RuntimeData.ReadAsync(clientKey, plan.Entity, plan.Id, ct);
+            if (row is { } found) setConfig(plan.Map(found));
+        }
+        finally { Platform.RuntimeData.Subscribe(clientKey, plan.Entity, plan.Id); }
     }
 
     /// <summary>Applies <paramref name="mapped"/> when it differs from <paramref name="current"/>; true when applied.</summary>

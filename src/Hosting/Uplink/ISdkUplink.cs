@@ -15,7 +15,7 @@ internal interface ISdkUplink
     Task<UplinkWriteOutcome> WriteDataAsync(string projectId, string entity, string op, string id, JsonElement data, string? actingPlayer, string? expectedRevision, CancellationToken ct);
     void TrySubscribe(string projectId, string? clientKey, string entity, string keyPath);
     void TryUnsubscribe(string projectId, string? clientKey, string entity);
-    Task<JsonElement?> TryQueryDataAsync(string projectId, string entity, string id, CancellationToken ct);
+    Task<UplinkQueryOutcome?> QueryDataAsync(string projectId, string entity, string id, CancellationToken ct);
     void SetDataUpdateHandler(Action<UplinkDataUpdate> handler);
     void SetReconnectedHandler(Action handler);
 }

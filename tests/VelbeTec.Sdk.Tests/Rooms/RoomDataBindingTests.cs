@@ -136,6 +136,22 @@ public class RoomDataBindingTests
     }
 
     [Fact]
+    public async Task CounterHydrateWithoutAnAnswerLeavesTheStoredValueAlone()
+    {
+        var up = FakeUplink.Install();
+        up.Query = (_, _) => Task.FromCanceled<JsonElement?>(new CancellationToken(true));
+        using var room = BoundRoom("data-counter-lost", "client-cl");
+        room.Counter(CounterPlan());
+        var p = new Pl("a");
+        room.AddPlayer(p);
+        p.Score = 2;
+        await room.HydratePersistedCounterAsync("a");
+        room.Data.BumpCounter(p);
+        Assert.Empty(up.WritesOf("client-cl", "scores"));
+        Assert.False(p.ScoreHydrated);
+    }
+
+    [Fact]
     public void CounterUpdatesFromThePlatformSetTheScore()
     {
         var up = FakeUplink.Install();

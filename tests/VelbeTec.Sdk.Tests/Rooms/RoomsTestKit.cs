@@ -95,7 +95,11 @@ internal sealed class FakeUplink : ISdkUplink
     }
     public void TrySubscribe(string projectId, string? clientKey, string entity, string keyPath) => Subscribed.Enqueue((projectId, entity, keyPath));
     public void TryUnsubscribe(string projectId, string? clientKey, string entity) { }
-    public Task<JsonElement?> TryQueryDataAsync(string projectId, string entity, string id, CancellationToken ct) => Query(entity, id);
+    public async Task<UplinkQueryOutcome?> QueryDataAsync(string projectId, string entity, string id, CancellationToken ct)
+    {
+        try { return await Query(entity, id) is { } row ? new(true, row, null) : new(false, default, null); }
+        catch { return null; } // no answer, as the uplink reports it
+    }
     public void SetDataUpdateHandler(Action<UplinkDataUpdate> handler) => Update = handler;
     public void SetReconnectedHandler(Action handler) => Reconnected = handler;
 }
