@@ -34,8 +34,8 @@ internal static class SdkLogging
     /// racing the next boot can't leave the factory pointing at a torn-down host.</summary>
     internal static void Release(ILoggerFactory factory)
     {
-        // Reference check, so a late teardown of an old room only clears its own factory and
-        // leaves one a newer boot already installed.
-        if (ReferenceEquals(_factory, factory)) _factory = NullLoggerFactory.Instance;
+        // Atomic reference check, so a late teardown of an old room only clears its own factory
+        // and leaves one a newer boot already installed.
+        Interlocked.CompareExchange(ref _factory, NullLoggerFactory.Instance, factory);
     }
 }

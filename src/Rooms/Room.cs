@@ -665,10 +665,12 @@ public abstract class Room<TPlayer, TConfig> : IDisposable
     public bool AddPlayer(TPlayer player)
     {
         ArgumentNullException.ThrowIfNull(player);
-        if (IsDisposed) return false;
         bool wasEmpty;
         lock (Lock)
         {
+            // Checked under the lock, which Dispose takes to clear the seats, so no join lands
+            // after the clear.
+            if (IsDisposed) return false;
             // HumanOnlySeats: bots ride along unbounded; SeatedCount alone gates humans.
             // Otherwise bots go through the same check.
             if ((!HumanOnlySeats || !player.IsBot) && SeatedCount >= Capacity) return false;
@@ -819,9 +821,12 @@ public abstract class Room<TPlayer, TConfig> : IDisposable
             _projectConfigRunner?.Unsubscribe(ClientKey);
         }
         RoomLoad.Unregister(this);
-        _players.Clear();
-        _humanCount = 0;
-        InvalidatePlayersSnapshot();
+        lock (Lock)
+        {
+            _players.Clear();
+            _humanCount = 0;
+            InvalidatePlayersSnapshot();
+        }
         _pendingInputs.Clear();
         _eventBus.Clear();
         GC.SuppressFinalize(this);
