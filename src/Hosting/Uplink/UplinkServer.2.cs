@@ -962,7 +962,6 @@ internal sealed class UplinkServer : ISdkUplink
         SwapIn(LegacyKey, conn);
         _logger.LogInformation("Uplink open from monolith (legacy).");
         await SendHelloAsync(conn, new UplinkHello { Protocol = 2, Features = new[] { "rpc_batch" } });
-        RestoreSubscriptions(Interlocked.Increment(ref _inboundGeneration) > 1);
         await RunConnectionAsync(LegacyKey, conn, hostStopping);
     }
 
@@ -973,7 +972,6 @@ internal sealed class UplinkServer : ISdkUplink
         var socket = await ctx.WebSockets.AcceptWebSocketAsync();
         var conn = await OpenInboundAsync(socket, project, env, hostStopping);
         var key = conn.Project.Length > 0 ? conn.Project : LegacyKey;
-        RestoreSubscriptions(Interlocked.Increment(ref _inboundGeneration) > 1);
         await RunConnectionAsync(key, conn, hostStopping);
     }
 
@@ -1079,6 +1077,7 @@ internal sealed class UplinkServer : ISdkUplink
 
     private async Task RunConnectionAsync(string key, Conn conn, CancellationToken hostStopping)
     {
+        RestoreSubscriptions(Interlocked.Increment(ref _inboundGeneration) > 1);
         using var connCts = CancellationTokenSource.CreateLinkedTokenSource(hostStopping);
         Task? refresh = conn.Project.Length > 0 ? RunTokenRefreshLoopAsync(conn, connCts.Token) : null;
         try
